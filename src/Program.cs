@@ -291,11 +291,9 @@ namespace PDWatermark
             XpsDocument xpsDoc = new XpsDocument(fileName, System.IO.FileAccess.Read);
             var reader = xpsDoc.FixedDocumentSequenceReader;
             var fixedDoc = reader.FixedDocuments[0];
-            FixedDocumentSequence documentSequence = xpsDoc.GetFixedDocumentSequence();
             string textsAll = "";
-            // The loop count is the page count of the whole sequence, but the pages come from the
-            // first document only.
-            for (int i = 0; i < documentSequence.DocumentPaginator.PageCount; i++)
+            // The loop runs over the pages of the first document only.
+            for (int i = 0; i < fixedDoc.FixedPages.Count; i++)
             {
 
                 var page = fixedDoc.FixedPages[i];
@@ -332,9 +330,14 @@ namespace PDWatermark
             Stopwatch sw = new Stopwatch();
             sw.Start();
             //参数：输入文件，输出文件，水印定义文，纸张方向
-            ToWatermark(args[0], args[1],args[2], args[3]);
+            // 两个参数时：输入文件，输出文本文件
+            if (args.Length == 2)
+                ReadXpsFile(args[0], args[1]);
+            else
+                Console.WriteLine(ToWatermark(args[0], args[1],args[2], args[3]));
             sw.Stop();
-            // Only the elapsed milliseconds are printed; the result of ToWatermark is not shown.
+            // A watermark run prints what ToWatermark returns, "OK" or the error's message, on the
+            // line above; the elapsed milliseconds are always the last line.
             Console.WriteLine(sw.ElapsedMilliseconds.ToString());
         }
     }
