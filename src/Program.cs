@@ -205,14 +205,17 @@ namespace PDWatermark
         //水印定义文件
         private static string ToWatermark(string InputFilename, string OutputFilename, string XmlFile, string Orientation)
         {
+            XpsDocument fileIn = null;
+            Package pak = null;
             try
             {
                 // Any exception in this block comes back as its message instead of "OK".
-                XpsDocument fileIn = new XpsDocument(InputFilename, System.IO.FileAccess.Read);
+                fileIn = new XpsDocument(InputFilename, System.IO.FileAccess.Read);
                 FixedDocumentSequence fixedDocuments = fileIn.GetFixedDocumentSequence();
-                Package pak = Package.Open(@OutputFilename, FileMode.Create, FileAccess.ReadWrite);
+                pak = Package.Open(@OutputFilename, FileMode.Create, FileAccess.ReadWrite);
                 XpsDocumentWriter xpsWriter = XpsDocument.CreateXpsDocumentWriter(new XpsDocument(pak));
                 SerializerWriterCollator writer = xpsWriter.CreateVisualsCollator();
+                writer.BeginBatchWrite();
                 foreach (DocumentReference docRef in fixedDocuments.References)
                 {
                     FixedDocument fdoc = docRef.GetDocument(false);
@@ -267,6 +270,15 @@ namespace PDWatermark
             catch (Exception ex)
             {
                 return ex.Message;
+            }
+            finally
+            {
+                // After an error the files are still open and are closed here; after a normal end
+                // they are already closed, and closing them again does nothing.
+                if (pak != null)
+                    pak.Close();
+                if (fileIn != null)
+                    fileIn.Close();
             }
 
         }
